@@ -212,8 +212,8 @@ namespace EMUC_Sample
         /// </summary>
         public static DATA_INFO[] data_recv = new DATA_INFO[30];
         /// <summary>
-        /// Both thread loops poll this flag, and nothing shown sets it, so both threads keep
-        /// running until the process exits.
+        /// Both thread loops poll this flag; Main sets it once Enter is pressed, so both threads
+        /// end and the process exits.
         /// </summary>
         public static bool is_exit = false;
 
@@ -364,8 +364,9 @@ namespace EMUC_Sample
             {
                 Console.WriteLine("Can not find any EMUC device !");
             }
-            // Keeps Main waiting for Enter; the working threads run on independently of it.
+            // Waits for Enter, then tells the working threads to stop.
             Console.ReadLine();
+            is_exit = true;
         }
     }
 }
