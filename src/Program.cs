@@ -296,18 +296,15 @@ namespace EMUC_Sample
                             // Standard frames carry an 11-bit ID, so only the last two ID bytes
                             // are printed; extended frames print all four.
                             if (data_recv[i].mod == 0)
-                                Console.WriteLine("ID: {0:X}{1:X}", data_recv[i].id[2], data_recv[i].id[3]);
+                                Console.WriteLine("ID: {0:X2}{1:X2}", data_recv[i].id[2], data_recv[i].id[3]);
                             else
-                                Console.WriteLine("ID: {0:X}{1:X}{2:X}{3:X}", data_recv[i].id[0],
+                                Console.WriteLine("ID: {0:X2}{1:X2}{2:X2}{3:X2}", data_recv[i].id[0],
                                     data_recv[i].id[1], data_recv[i].id[2], data_recv[i].id[3]);
 
-                            // Always prints eight bytes whatever dlc says, so bytes past dlc come
-                            // from an earlier frame or are zero.
-                            Console.WriteLine("Data: {0:X} {1:X} {2:X} {3:X} {4:X} {5:X} {6:X} {7:X}",
-                                data_recv[i].data[0], data_recv[i].data[1],
-                                data_recv[i].data[2], data_recv[i].data[3],
-                                data_recv[i].data[4], data_recv[i].data[5],
-                                data_recv[i].data[6], data_recv[i].data[7]);
+                            // Prints only the dlc bytes the frame carries, since bytes past dlc
+                            // come from an earlier frame or are zero.
+                            Console.WriteLine("Data: " + string.Join(" ",
+                                data_recv[i].data.Take(data_recv[i].dlc).Select(b => b.ToString("X"))));
                         }
                     }
                 }
@@ -320,7 +317,7 @@ namespace EMUC_Sample
 
         /// <summary>
         /// Probes ports 1 to 32 and stops at the first that both opens and answers a version query;
-        /// a port that opens but fails the query is left open.
+        /// a port that opens but fails the query is closed again.
         /// </summary>
         private static bool find_dev()
         {
@@ -344,6 +341,7 @@ namespace EMUC_Sample
                         data_send.channel = 1;
                         break;
                     }
+                    EMUCCloseDevice(port);
                 }
             }
 
@@ -367,6 +365,13 @@ namespace EMUC_Sample
             // Waits for Enter, then tells the working threads to stop.
             Console.ReadLine();
             is_exit = true;
+            // A found device's port is closed once both threads have ended.
+            if (data_send.com_port != 0)
+            {
+                thRecv.Join();
+                thSend.Join();
+                EMUCCloseDevice(data_send.com_port);
+            }
         }
     }
 }

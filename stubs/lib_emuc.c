@@ -52,6 +52,12 @@ int EMUCOpenDevice(int port)
     return 0;
 }
 
+void EMUCCloseDevice(int port)
+{
+    if (port == open_port)
+        open_port = 0;
+}
+
 int EMUCShowVer(int port, VER_INFO *ver)
 {
     if (port != open_port)

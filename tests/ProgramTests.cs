@@ -51,7 +51,7 @@ namespace EMUC_Sample.Tests
         }
 
         [Fact]
-        public void Standard_frame_from_another_caller_is_printed_with_its_short_id()
+        public void Standard_and_extended_frames_from_another_caller_are_printed_with_their_ids()
         {
             var output = new LineWriter();
             var enter = new EnterKey();
@@ -71,8 +71,13 @@ namespace EMUC_Sample.Tests
                 data = new byte[] { 0x12, 0x34, 0, 0, 0, 0, 0, 0 }
             };
             Assert.Equal(0, Program.EMUCSend(ref frame));
-            ReadUntil(output.Lines, "ID: 123");
-            Assert.StartsWith("Data: 12 34 ", ReadUntil(output.Lines, null)[0]);
+            ReadUntil(output.Lines, "ID: 0123");
+            Assert.Equal("Data: 12 34", ReadUntil(output.Lines, null)[0]);
+
+            frame.mod = 1;
+            frame.id = new byte[] { 0x01, 0x02, 0x03, 0x04 };
+            Assert.Equal(0, Program.EMUCSend(ref frame));
+            ReadUntil(output.Lines, "ID: 01020304");
 
             enter.Pressed.Set();
             Assert.True(main.Join(Wait));
