@@ -240,7 +240,7 @@ namespace EMUC_Sample
             for (int i = 0; i < idNum; i++)
             {
                 // Every ID byte is 0xFF.
-                id[i] = Convert.ToByte(0xFF);
+                id[i] = 0xFF;
             }
             data_send.id = id;
 
